@@ -120,7 +120,7 @@ public sealed record TestRunSummary(
 
     public string? ArchiveNote { get; init; }
 
-    public IReadOnlyList<string> Warnings { get; init; }
+    public IReadOnlyList<string>? Warnings { get; init; }
 }
 
 public sealed record TestFailureDetail(
