@@ -30,10 +30,11 @@ public sealed record DriftReport(
     public IReadOnlyList<OutputDrift> Silent => Drifts.Where(drift => drift.IsSilent).ToList();
 
     public string Summary =>
-        (Drifts.Count == 0
-            ? $"No test's output changed in run {AfterRunId}"
-            : $"{Drifts.Count} test(s) printed something different in run {AfterRunId}, {Silent.Count} of them while still passing")
-        + (BaselineName is null ? BeforeRunId == 0 ? " (no earlier run to compare with)." : $" against run {BeforeRunId}." : $" against baseline '{BaselineName}' (run {BeforeRunId}).")
+        (BaselineName is not null ? $"Against baseline '{BaselineName}' (run {BeforeRunId})"
+            : BeforeRunId == 0 ? "With no earlier run to compare" : $"Against run {BeforeRunId}")
+        + (Drifts.Count == 0
+            ? $", no test's output changed in run {AfterRunId}."
+            : $", {Drifts.Count} test(s) printed something different in run {AfterRunId}, {Silent.Count} of them while still passing.")
         + (AddedTests.Count + RemovedTests.Count > 0 ? $" {AddedTests.Count} test(s) are new and {RemovedTests.Count} missing." : string.Empty);
 }
 
@@ -127,13 +128,13 @@ public sealed class OutputDriftDetector(HistoryDatabase database)
                 lines.Add(new DiffLine(' ', a[x++]));
                 y++;
             }
-            else if (y < b.Length && (x == a.Length || common[x, y + 1] >= common[x + 1, y]))
+            else if (x < a.Length && (y == b.Length || common[x + 1, y] >= common[x, y + 1]))
             {
-                lines.Add(new DiffLine('+', b[y++]));
+                lines.Add(new DiffLine('-', a[x++]));
             }
             else
             {
-                lines.Add(new DiffLine('-', a[x++]));
+                lines.Add(new DiffLine('+', b[y++]));
             }
         }
 
