@@ -53,15 +53,16 @@ public sealed class ImpactAnalyzer
                 }
                 map.TestHoldingTypes.Add(type);
                 // A test starts from its own method and from the class's other members, which set it up.
+                var typeDeclaration = (TypeDeclarationSyntax)declaration;
                 var shared = members.Except(tests).Cast<SyntaxNode>()
-                    .Concat((declaration as TypeDeclarationSyntax)?.BaseList is { } bases ? [bases] : [])
+                    .Concat(new SyntaxNode?[] { typeDeclaration.ParameterList, typeDeclaration.BaseList }.OfType<SyntaxNode>())
                     .SelectMany(member => NamedTypes(model, member));
                 foreach (var test in tests)
                 {
                     var start = starts.TryGetValue($"{type}.{test.Identifier.Text}", out var existing)
                         ? existing
                         : starts[$"{type}.{test.Identifier.Text}"] = [];
-                    start.UnionWith(NamedTypes(model, test).Concat(shared).Append(type));
+                    start.UnionWith(NamedTypes(model, test).Concat(shared));
                 }
             }
         }
@@ -80,6 +81,8 @@ public sealed class ImpactAnalyzer
                     }
                 }
             }
+            // The test's own class is listed for its file, but what the class's other tests name is not followed.
+            reached.Add(test[..test.LastIndexOf('.')]);
             map.TestTypes[test] = reached.Order(StringComparer.Ordinal).ToList();
         }
         map.TestHoldingTypes = map.TestHoldingTypes.Distinct().Order(StringComparer.Ordinal).ToList();
