@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using ModelContextProtocol;
 using ModelContextProtocol.Server;
 
 namespace TestBench.Mcp;
@@ -17,7 +18,20 @@ public static class Program
         builder.Services
             .AddMcpServer()
             .WithStdioServerTransport()
-            .WithToolsFromAssembly();
+            .WithToolsFromAssembly()
+            // The SDK shows an exception's message to the client only for an McpException, so a
+            // refused argument is passed on as one and the agent reads what to pass instead.
+            .WithRequestFilters(filters => filters.AddCallToolFilter(next => async (request, cancellationToken) =>
+            {
+                try
+                {
+                    return await next(request, cancellationToken).ConfigureAwait(false);
+                }
+                catch (ArgumentException exception)
+                {
+                    throw new McpException(exception.Message, exception);
+                }
+            }));
 
         // Runs until the host is stopped.
         await builder.Build().RunAsync().ConfigureAwait(false);

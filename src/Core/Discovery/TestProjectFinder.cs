@@ -32,7 +32,7 @@ public static partial class TestProjectFinder
         }
         else
         {
-            throw new DirectoryNotFoundException($"'{full}' is not a directory, .sln or .slnx. Pass the repository folder or its solution file.");
+            throw new ArgumentException($"'{full}' is not a directory, .sln or .slnx. Pass the repository folder or its solution file.", nameof(root));
         }
 
         return candidates
