@@ -102,17 +102,22 @@ public class AnalysisToolsTests
     }
 
     [Fact]
-    public void FindFlakyTestsProvesFlipsOnAnIdenticalTree()
+    public void FindFlakyTestsProvesFlipsOnAnIdenticalTreeAndFindsLikelyOnesWithTheImpactMap()
     {
-        Scratch.Record(database, sample, null, ("T.Flaky", TestStatus.Passed, null), ("T.Edited", TestStatus.Passed, null));
-        Scratch.Record(database, sample, null, ("T.Flaky", TestStatus.Failed, null), ("T.Edited", TestStatus.Passed, null));
-        Write("Calculator.cs", "changed");
-        Scratch.Record(database, sample, null, ("T.Flaky", TestStatus.Failed, null), ("T.Edited", TestStatus.Failed, null));
+        const string flaky = "Sample.CalculatorTests.AddsRows", likely = "Sample.CalculatorTests.AddsNumbers", edited = "Sample.CalculatorTests.PrintsArea";
+        Scratch.Record(database, sample, null, (flaky, TestStatus.Passed, null), (likely, TestStatus.Passed, null), (edited, TestStatus.Passed, null));
+        Scratch.Record(database, sample, null, (flaky, TestStatus.Failed, null), (likely, TestStatus.Passed, null), (edited, TestStatus.Passed, null));
+        Write("Unused.cs", "// unrelated");
+        Scratch.Record(database, sample, null, (likely, TestStatus.Failed, null), (edited, TestStatus.Passed, null));
+        Write("Calculator.cs", File.ReadAllText(Path.Combine(sample, "Calculator.cs")) + "// edited");
+        Scratch.Record(database, sample, null, (edited, TestStatus.Failed, null));
 
-        var result = TestAnalysisTools.FindFlakyTests(databasePath: database);
+        var proven = Assert.Single(TestAnalysisTools.FindFlakyTests(databasePath: database).Tests);
+        TestAnalysisTools.UntestedCode(sample);
+        var result = TestAnalysisTools.FindFlakyTests(sample, databasePath: database);
 
-        var flaky = Assert.Single(result.Tests);
-        Assert.Equal(("T.Flaky", "Proven", 1, 3), (flaky.FullyQualifiedName, flaky.Confidence, flaky.Flips, flaky.RunsObserved));
-        Assert.Equal(["Run 1 Passed -> run 2 Failed: identical source tree"], flaky.Evidence);
+        Assert.Equal((flaky, "Proven", 1, 2), (proven.FullyQualifiedName, proven.Confidence, proven.Flips, proven.RunsObserved));
+        Assert.Equal(["Run 1 Passed -> run 2 Failed: identical source tree"], proven.Evidence);
+        Assert.Equal([(flaky, "Proven"), (likely, "Likely")], result.Tests.Select(test => (test.FullyQualifiedName, test.Confidence)));
     }
 }
