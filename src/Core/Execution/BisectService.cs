@@ -87,14 +87,14 @@ public sealed class BisectService(HistoryDatabase database)
             {
                 var content = snapshots.ReadBytes((applied.Contains(path) ? bad : good).SourceManifestId!.Value, path);
                 var target = Path.Combine(directory, path);
-                if (content is null)
-                {
-                    File.Delete(target);
-                }
-                else
+                if (content is not null)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     await File.WriteAllBytesAsync(target, content, cancellationToken).ConfigureAwait(false);
+                }
+                else if (File.Exists(target))
+                {
+                    File.Delete(target);
                 }
             }
             var run = await new DotnetTestRunner().RunAsync(new RunOptions

@@ -18,7 +18,7 @@ public static class CulpritAnalyzer
     {
         var database = store.Database;
         var latestId = (long?)database.Scalar(
-            "SELECT MAX(run_id) FROM results WHERE name = $test OR substr(name, 1, length($test) + 1) = $test || '('",
+            $"SELECT MAX(run_id) FROM results WHERE {RunHistoryStore.MatchesTest}",
             ("$test", test));
         if (latestId is null)
         {

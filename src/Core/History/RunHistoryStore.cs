@@ -20,6 +20,9 @@ public sealed class RunHistoryStore(HistoryDatabase database)
     private const string RunColumns =
         "id, project_path, finished_utc, duration_seconds, passed, failed, skipped, agent, note, manifest_id";
 
+    /// A result row of the test $test, or of one of its rows when it is a theory.
+    internal const string MatchesTest = "(name = $test OR substr(name, 1, length($test) + 1) = $test || '(')";
+
     internal HistoryDatabase Database => database;
 
     public IReadOnlyList<RunRecord> RecentRuns(int limit) =>
@@ -30,8 +33,8 @@ public sealed class RunHistoryStore(HistoryDatabase database)
     /// A theory's rows count under its method name; a run counts when the test passed there and no row failed.
     public RunRecord? FindLastRunWhereTestPassed(string test) =>
         database.Scalar(
-            """
-            SELECT run_id FROM results WHERE name = $test OR substr(name, 1, length($test) + 1) = $test || '('
+            $"""
+            SELECT run_id FROM results WHERE {MatchesTest}
             GROUP BY run_id HAVING SUM(status = 'Passed') > 0 AND SUM(status = 'Failed') = 0
             ORDER BY run_id DESC LIMIT 1
             """,
