@@ -72,7 +72,7 @@ public sealed class BisectService(HistoryDatabase database)
         var snapshots = new SourceSnapshotService(database);
         var good = store.Run(transition.LastPassingRunId!.Value)!;
         var bad = store.Run(transition.FirstFailingRunId!.Value)!;
-        var method = FlakyDetector.StripArguments(test).Split('.')[^1];
+        var method = RunHistoryStore.StripArguments(test).Split('.')[^1];
         var directory = Path.GetFullPath(workingDirectory ?? Path.Combine(database.Root, "bisect", $"{method}-{good.Id}-{bad.Id}"));
         var goodManifest = good.SourceManifestId!.Value;
         snapshots.RestoreFiles(goodManifest, snapshots.ListFiles(goodManifest), directory, overwrite: true);
@@ -100,7 +100,7 @@ public sealed class BisectService(HistoryDatabase database)
             var run = await new DotnetTestRunner().RunAsync(new RunOptions
             {
                 ProjectPath = project,
-                Filter = FilterBuilder.FromFullyQualifiedNames([FlakyDetector.StripArguments(test)]),
+                Filter = FilterBuilder.FromFullyQualifiedNames([RunHistoryStore.StripArguments(test)]),
                 Verbosity = Verbosity.Minimal,
             }, cancellationToken).ConfigureAwait(false);
             // A build failure counts as a failure of the test.

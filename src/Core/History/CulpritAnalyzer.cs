@@ -47,7 +47,7 @@ public static class CulpritAnalyzer
             .Select(file => file.Path).ToList();
         var dependent = map is null || sourceRoot is null
             ? null
-            : map.FilesFor(FlakyDetector.StripArguments(test))
+            : map.FilesFor(RunHistoryStore.StripArguments(test))
                 .Select(file => Path.GetRelativePath(sourceRoot, file).Replace('\\', '/'))
                 .Intersect(changed).Order(StringComparer.Ordinal).ToList();
         return new CulpritReport(test, good.Id, latest.Id, changed, dependent,

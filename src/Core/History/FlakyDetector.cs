@@ -39,14 +39,11 @@ public sealed class FlakyDetector(HistoryDatabase database)
             var evidence = new List<(FlipEvidence Flip, bool Proven)>();
             foreach (var (from, to) in entries.Zip(entries.Skip(1)).Where(pair => pair.First.Test.Status != pair.Second.Test.Status))
             {
-                string? reason = null;
-                if (from.Run.SourceManifestId is { } same && same == to.Run.SourceManifestId)
+                var proven = from.Run.SourceManifestId is { } same && same == to.Run.SourceManifestId;
+                var reason = proven ? "identical source tree" : null;
+                if (!proven && map is not null && sourceRoot is not null && from.Run.SourceManifestId is not null && to.Run.SourceManifestId is not null)
                 {
-                    reason = "identical source tree";
-                }
-                else if (map is not null && sourceRoot is not null && from.Run.SourceManifestId is not null && to.Run.SourceManifestId is not null)
-                {
-                    var dependencies = map.FilesFor(StripArguments(history.Key))
+                    var dependencies = map.FilesFor(RunHistoryStore.StripArguments(history.Key))
                         .Select(file => Path.GetRelativePath(sourceRoot, file).Replace('\\', '/')).ToHashSet();
                     var changed = snapshots.Diff(from.Run.SourceManifestId, to.Run.SourceManifestId);
                     if (dependencies.Count > 0 && !changed.Any(file => dependencies.Contains(file.Path)))
@@ -56,8 +53,7 @@ public sealed class FlakyDetector(HistoryDatabase database)
                 }
                 if (reason is not null)
                 {
-                    evidence.Add((new FlipEvidence(from.Run.Id, to.Run.Id, from.Test.Status.ToString(), to.Test.Status.ToString(), reason),
-                        reason == "identical source tree"));
+                    evidence.Add((new FlipEvidence(from.Run.Id, to.Run.Id, from.Test.Status.ToString(), to.Test.Status.ToString(), reason), proven));
                 }
             }
             if (evidence.Count > 0)
@@ -74,8 +70,4 @@ public sealed class FlakyDetector(HistoryDatabase database)
             : $"{ordered.Count} test(s) changed outcome without their code changing across {runs.Count} run(s), "
               + $"{ordered.Count(test => test.Confidence == FlakyConfidence.Proven)} of them on an identical source tree.");
     }
-
-    /// A theory row's arguments are dropped, since the impact map knows methods.
-    internal static string StripArguments(string test) =>
-        test.IndexOf('(') is var open and > 0 ? test[..open] : test;
 }

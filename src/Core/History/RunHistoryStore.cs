@@ -122,6 +122,10 @@ public sealed class RunHistoryStore(HistoryDatabase database)
             : statuses[0];
     }
 
+    /// A theory row's arguments dropped: Ns.Class.Method(a: 1) gives Ns.Class.Method.
+    internal static string StripArguments(string test) =>
+        test.IndexOf('(') is var open and > 0 ? test[..open] : test;
+
     /// Output compared as text: null reads as empty and line endings are normalised.
     internal static string Normalize(string? output) => (output ?? string.Empty).ReplaceLineEndings("\n");
 
