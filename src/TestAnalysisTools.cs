@@ -206,7 +206,7 @@ public static class TestAnalysisTools
         }, cancellationToken).ConfigureAwait(false);
 
         var differed = verification.Differed
-            .Select(change => (string)$"{change.FullyQualifiedName}: archived {change.Before}, replayed {change.After}")
+            .Select(change => $"{change.FullyQualifiedName}: archived {change.Before}, replayed {change.After}")
             .ToList();
 
         return new ReplayResult(
@@ -362,7 +362,7 @@ public static class TestAnalysisTools
             UnreachedTypes: estimate.UnreachedTypes.Take(Math.Max(maxTypes, 1)).ToList(),
             UnreachedFiles: estimate.UnreachedFiles.Take(Math.Max(maxTypes, 1)).Select(file => file.Path).ToList(),
             HighestBlastRadius: estimate.HighestBlastRadius
-                .Select(reach => (string)$"{reach.Type} ({reach.TestCount} test(s))")
+                .Select(reach => $"{reach.Type} ({reach.TestCount} test(s))")
                 .ToList(),
             Summary: estimate.Summary,
             Caveat: "Reachability, not execution coverage: a type on the reached list has a test that can " +
