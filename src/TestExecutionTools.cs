@@ -35,7 +35,7 @@ public static class TestExecutionTools
         [Description("Build into a private directory so concurrent agents do not lock each other's output. On by default. When 'agent' is set the directory is reused, keeping incremental builds; otherwise it is a throwaway directory and every build is cold.")]
         bool isolateBuild = true,
         [Description("Maximum failing tests to detail. Default 20.")]
-        int maxFailures = 20,
+        int maxFailures = McpFormatting.DefaultMaxFailures,
         [Description("Optional history database path; omit for the default.")]
         string? databasePath = null,
         CancellationToken cancellationToken = default)
@@ -108,7 +108,7 @@ public static class TestExecutionTools
         };
 
         // run_test has no maxFailures parameter, so it always details up to 20 failures.
-        return await RunAndArchiveAsync(project, options, build, agent, note, skipArchive, 20, databasePath, cancellationToken)
+        return await RunAndArchiveAsync(project, options, build, agent, note, skipArchive, McpFormatting.DefaultMaxFailures, databasePath, cancellationToken)
             .ConfigureAwait(false);
     }
 
